@@ -337,8 +337,8 @@ public class MeterProtocol
                     {
                         str = str.Substring(0, 7);
                     }
-                    byte b1 = (byte)(int.Parse(str.Substring(0, 3)));
-                    byte b2 = (byte)(int.Parse(str.Substring(3)));
+                    int b1 = int.Parse(str.Substring(0, 3));
+                    int b2 = int.Parse(str.Substring(3));
                     string hex2 = b1.ToString("X2");
                     for (int i = hex2.Length; i < 4; i++)
                     {

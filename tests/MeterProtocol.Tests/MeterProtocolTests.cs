@@ -31,6 +31,9 @@ public class MeterProtocolTests
         // A 7-digit numeric address is split 3 + 4 digits; groups are clamped to 1..50.
         Assert.Equal(new byte[] { 0xAA, 0x0A, 0x00, 0x0C, 0x00, 0x2D, 0x01, 0x32, 0x01, 0x20 },
             MeterProtocol.getDataloggerByte("0120045", 1, 0, 60));
+        // Each part fills two bytes, so 4567 is 11 D7.
+        Assert.Equal(new byte[] { 0xAA, 0x0A, 0x00, 0x7B, 0x11, 0xD7, 0x01, 0x32, 0x02, 0x4A },
+            MeterProtocol.getDataloggerByte("1234567", 1, 1, 50));
         // A start above the end takes the end.
         Assert.Equal(new byte[] { 0xAA, 0x0A, 0x08, 0xFD, 0x00, 0x2D, 0x04, 0x04, 0x01, 0xEE },
             MeterProtocol.getDataloggerByte("08FD002D", 0, 9, 4));
