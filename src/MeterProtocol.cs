@@ -219,9 +219,9 @@ public class MeterProtocol
     /// <param name="MeterAddress"></param>
     /// <param name="AddressType"></param>
     /// <param name="Groupstart"></param>
-    /// <param name="Groutend"></param>
+    /// <param name="Groupend"></param>
     /// <returns></returns>
-    public static byte[] getDataloggerByte(string MeterAddress, int AddressType, int Groupstart, int Groutend)
+    public static byte[] getDataloggerByte(string MeterAddress, int AddressType, int Groupstart, int Groupend)
     {
         if (MeterAddress != null && MeterAddress != "")
         {
@@ -233,23 +233,23 @@ public class MeterProtocol
             {
                 Groupstart = 0x32;
             }
-            if (Groutend < 0x01)
+            if (Groupend < 0x01)
             {
-                Groutend = 0x01;
+                Groupend = 0x01;
             }
-            else if (Groutend > 0x32)
+            else if (Groupend > 0x32)
             {
-                Groutend = 0x32;
+                Groupend = 0x32;
             }
-            if (Groupstart > Groutend)
+            if (Groupstart > Groupend)
             {
-                Groupstart = Groutend;
+                Groupstart = Groupend;
             }
-            else if (Groutend < Groupstart)
+            else if (Groupend < Groupstart)
             {
-                Groutend = Groupstart;
+                Groupend = Groupstart;
             }
-            return mess(getMeterAddress(MeterAddress, AddressType) + Groupstart.ToString("x2") + Groutend.ToString("x2"));
+            return mess(getMeterAddress(MeterAddress, AddressType) + Groupstart.ToString("x2") + Groupend.ToString("x2"));
         }
         else
         {
@@ -311,14 +311,14 @@ public class MeterProtocol
     /// 获取地址的十六进制字符串
     /// </summary>
     /// <param name="meteraddress"></param>
-    /// <param name="tpye"></param>
+    /// <param name="type"></param>
     /// <returns></returns>
-    private static string getMeterAddress(string meteraddress, int tpye)
+    private static string getMeterAddress(string meteraddress, int type)
     {
         if (meteraddress != "")
         {
             meteraddress = meteraddress.Replace(" ", "");
-            if (tpye == 0)
+            if (type == 0)
             {
                 if (meteraddress.Length < 8)
                 {
