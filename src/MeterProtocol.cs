@@ -49,7 +49,7 @@ public class MeterProtocol
             // A status of 0 means one reading, which sits at bytes 7 and 8.
             if (bytes[6] == 0)
             {
-                MeterReading entity = dataarr(bytes);
+                MeterReading entity = parseReading(bytes);
                 listdata.Add(entity);
             }
             else if (bytes[6] > 0 && bytes[6] < 51)
@@ -58,7 +58,7 @@ public class MeterProtocol
                 // and the last 2 bytes are the checksum.
                 byte dataLength = bytes[1];
                 byte num = (byte)(dataLength - 9);
-                // Holds the 7 header bytes plus one reading, so dataarr sees the same layout as a
+                // Holds the 7 header bytes plus one reading, so parseReading sees the same layout as a
                 // single-reading frame.
                 byte[] byt = new byte[9];
                 Array.Copy(bytes, byt, 7);
@@ -66,11 +66,11 @@ public class MeterProtocol
                 { 
                     for (int i = 7; i < dataLength - 2; i += 2)
                     {
-                        // Reusing byt is fine because dataarr's masking of byt[7] is overwritten
+                        // Reusing byt is fine because parseReading's masking of byt[7] is overwritten
                         // on the next pass.
                         byt[byt.Length - 2] = bytes[i];
                         byt[byt.Length - 1] = bytes[i + 1];
-                        MeterReading entity = dataarr(byt);
+                        MeterReading entity = parseReading(byt);
                         listdata.Add(entity);                           
                     }
                 }
@@ -125,7 +125,7 @@ public class MeterProtocol
     /// Reads the header and one 2-byte reading from bytes 7 and 8. It clears the sign bit in the
     /// caller's array.
     /// </summary>
-    private MeterReading dataarr(byte[] bytes)
+    private MeterReading parseReading(byte[] bytes)
     {
         MeterReading entity = new MeterReading();
         entity.datagroup = bytes[6];
@@ -249,7 +249,7 @@ public class MeterProtocol
             {
                 Groupend = Groupstart;
             }
-            return mess(getMeterAddress(MeterAddress, AddressType) + Groupstart.ToString("x2") + Groupend.ToString("x2"));
+            return buildFrame(getMeterAddress(MeterAddress, AddressType) + Groupstart.ToString("x2") + Groupend.ToString("x2"));
         }
         else
         {
@@ -287,7 +287,7 @@ public class MeterProtocol
             }
             // Adding 0x80 sets the high bit of the group byte. show is "00" to display and "01" to
             // hide.
-            return mess(getMeterAddress(MeterAddress, AddressType) + (0x80 + Group).ToString("x2") + show + dataLength.ToString("x2"));
+            return buildFrame(getMeterAddress(MeterAddress, AddressType) + (0x80 + Group).ToString("x2") + show + dataLength.ToString("x2"));
         }
         else
         {
@@ -303,7 +303,7 @@ public class MeterProtocol
     {
         // A frame with only 7F as payload and no address.
         string str = "7F";
-        return mess(str);
+        return buildFrame(str);
     }
 
 
@@ -363,7 +363,7 @@ public class MeterProtocol
     /// </summary>
     /// <param name="str">495511</param>
     /// <returns>AA074955110160</returns>
-    private static byte[] mess(string str)
+    private static byte[] buildFrame(string str)
     {
 
         int i = 0;
