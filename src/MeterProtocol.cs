@@ -57,7 +57,6 @@ public class MeterProtocol
                 // Byte 1 is the total frame length. After the 7 header bytes come 2-byte readings,
                 // and the last 2 bytes are the checksum.
                 byte dataLength = bytes[1];
-                byte num = (byte)(dataLength - 9);
                 // Holds the 7 header bytes plus one reading, so parseReading sees the same layout as a
                 // single-reading frame.
                 byte[] byt = new byte[9];
@@ -140,7 +139,7 @@ public class MeterProtocol
 
         // The top bit of byte 7 is the negative flag. It is masked off before the magnitude is
         // read.
-        int type = (int)bytes[7] & 128;
+        int type = bytes[7] & 128;
         if (type == 0)
         {
             entity.NegativeFlag = type;
@@ -302,8 +301,7 @@ public class MeterProtocol
     public static byte[] GetMeterAddress()
     {
         // A frame with only 7F as payload and no address.
-        string str = "7F";
-        return buildFrame(str);
+        return buildFrame("7F");
     }
 
 
