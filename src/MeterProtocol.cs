@@ -139,14 +139,14 @@ public class MeterProtocol
 
         // The top bit of byte 7 is the negative flag. It is masked off before the magnitude is
         // read.
-        int type = bytes[7] & 128;
-        if (type == 0)
+        int sign = bytes[7] & 128;
+        if (sign == 0)
         {
-            entity.NegativeFlag = type;
+            entity.NegativeFlag = sign;
         }
         else
         {
-            entity.NegativeFlag = type;
+            entity.NegativeFlag = sign;
             bytes[7] = (byte)(bytes[7] & 127);
         }
         double d = (bytes[7] << 8 | bytes[8]);
@@ -364,16 +364,16 @@ public class MeterProtocol
     private static byte[] buildFrame(string str)
     {
 
-        int i = 0;
+        int byteSum = 0;
         int k = 0;
         while (k < str.Length)
         {
-            i += (System.Convert.ToByte(str.Substring(k, 2), 16));
+            byteSum += (System.Convert.ToByte(str.Substring(k, 2), 16));
             k += 2;
         }
-        int ii = 2 + str.Length / 2 + 2;
-        int jj = 170 + ii + i;
-        string hex1 = jj.ToString("X2");
+        int frameLength = 2 + str.Length / 2 + 2;
+        int checksum = 170 + frameLength + byteSum;
+        string hex1 = checksum.ToString("X2");
         if (hex1.Length < 4)
         {
             for (k = hex1.Length; k < 4; k++)
@@ -381,7 +381,7 @@ public class MeterProtocol
                 hex1 = "0" + hex1;
             }
         }
-        str = "AA" + ii.ToString("X2") + str + hex1;
+        str = "AA" + frameLength.ToString("X2") + str + hex1;
         Console.WriteLine(str);
         byte[] bytes = new byte[str.Length / 2];
         for (int j = 0; j < str.Length; j += 2)
